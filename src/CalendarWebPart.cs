@@ -251,6 +251,15 @@ namespace wpCalendar
             this.ExportMode = WebPartExportMode.All;
         }
 
+        /// <summary>
+        /// Mono's WebPart.Direction throws NotImplementedException, and Panel reads it on every render.
+        /// </summary>
+        public override ContentDirection Direction
+        {
+            get { object direction = ViewState["Direction"]; return direction == null ? ContentDirection.NotSet : (ContentDirection)direction; }
+            set { ViewState["Direction"] = value; }
+        }
+
         protected override void OnPreRender(EventArgs e)
         {
             try

@@ -165,6 +165,13 @@ namespace wpCalendar
                 CalendarWebPart.LogMessage(e.Message);
                 throw e;
             }
+            finally
+            {
+                // Mono's Calendar applies its day styles after OnDayRender, over the cell's colours;
+                // the same colours in the style attribute render after them and so still win.
+                if (!cell.BackColor.IsEmpty) cell.Style["background-color"] = ColorTranslator.ToHtml(cell.BackColor);
+                if (!cell.ForeColor.IsEmpty) cell.Style["color"] = ColorTranslator.ToHtml(cell.ForeColor);
+            }
         }
 
 
