@@ -130,11 +130,8 @@ namespace Microsoft.SharePoint
             XElement orderBy = caml.Element("OrderBy");
             if (orderBy != null)
             {
-                XElement field = orderBy.Element("FieldRef");
-                Func<XElement, string> key = item => (string)item.Attribute((string)field.Attribute("Name"));
-                items = (string)field.Attribute("Ascending") == "FALSE"
-                    ? items.OrderByDescending(key, StringComparer.Ordinal)
-                    : items.OrderBy(key, StringComparer.Ordinal);
+                string field = (string)orderBy.Element("FieldRef").Attribute("Name");
+                items = items.OrderBy(item => (string)item.Attribute(field), StringComparer.Ordinal);
             }
             List<string> viewFields = XElement.Parse("<ViewFields>" + query.ViewFields + "</ViewFields>")
                 .Elements("FieldRef").Select(f => (string)f.Attribute("Name")).ToList();
