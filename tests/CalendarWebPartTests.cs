@@ -40,7 +40,7 @@ namespace wpCalendar.Tests
 
         /// <summary>
         /// Renders a page holding the part with the given attributes, over a site in the given language
-        /// with holidays this month: Berlin on the 5th, London on the 10th, Paris on the 20th.
+        /// with holidays this month: Berlin on the 5th and 6th, London on the 10th, Paris on the 20th.
         /// </summary>
         public string Render(string attributes, string query = "", int language = 1033)
         {
