@@ -273,13 +273,13 @@ namespace wpCalendar
                 {
 
                     // Drops the existing query string and reloads the page with only Location set,
-                    // so any other parameters are lost. The value is appended without URL
-                    // encoding.
+                    // so any other parameters are lost. The value is URL-encoded, so a location
+                    // such as "A & B" arrives whole.
                     string myClientScript = @"function dl_onchange() {  
                     var dl=document.getElementById('"+ ddlLocation.ClientID + @"');
                     var url = document.URL;
                     if (url.indexOf('?') > 0) url = url.substr(0, url.indexOf('?'));
-                    document.location= url + '?Location='+dl.value;}";
+                    document.location= url + '?Location='+encodeURIComponent(dl.value);}";
                     Page.ClientScript.RegisterClientScriptBlock(typeof(Page), "OnChangeDD", myClientScript, true);
                 }
 
@@ -383,9 +383,11 @@ namespace wpCalendar
                 query.Query = "<OrderBy><FieldRef Name='Location'/></OrderBy>";
                 query.ViewFields = "<FieldRef Name='Location' />";
                 SPListItemCollection colListItems = list1.GetItems(query);
+                // GetDataTable returns null when the list holds no items.
+                DataTable dtItems = colListItems.GetDataTable();
 
                 // Distinct values of the Location column only, in the sorted order from the query.
-                DataTable dtLocation = new DataView(colListItems.GetDataTable()).ToTable(true, new string[] { "Location" });
+                DataTable dtLocation = dtItems == null ? new DataTable() : new DataView(dtItems).ToTable(true, new string[] { "Location" });
 
                 ddlLocation.Items.Clear();
                 foreach (DataRow item in dtLocation.Rows)

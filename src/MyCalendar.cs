@@ -145,10 +145,10 @@ namespace wpCalendar
                     foreach (SPListItem item in colListItems)
                     {
                         // LCID 1033 reads Title; any other web language reads TitleInChinese. With
-                        // several matches, the last item's tooltip wins.
+                        // several matches, the last item's tooltip wins. An empty title leaves no tooltip.
                         if (web.Language.ToString() == "1033") 
-                            cell.ToolTip = ((SPItem)item)["Title"].ToString(); 
-                        else cell.ToolTip = ((SPItem)item)["TitleInChinese"].ToString();
+                            cell.ToolTip = Convert.ToString(((SPItem)item)["Title"]); 
+                        else cell.ToolTip = Convert.ToString(((SPItem)item)["TitleInChinese"]);
 
                         cell.BackColor = Color.FromKnownColor(oParent.calHolidayBackColor);
                         cell.ForeColor = Color.FromKnownColor(oParent.calHolidayForeColor);

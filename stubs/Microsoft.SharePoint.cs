@@ -203,10 +203,12 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// The items as rows with one column per view field; an empty table when nothing matched.
+        /// The items as rows with one column per view field; null when nothing matched, as in SharePoint.
         /// </summary>
         public DataTable GetDataTable()
         {
+            if (items.Count == 0)
+                return null;
             DataTable table = new DataTable();
             foreach (string field in viewFields)
                 table.Columns.Add(field);

@@ -40,17 +40,19 @@ namespace wpCalendar.Tests
 
         /// <summary>
         /// Renders a page holding the part with the given attributes, over a site in the given language
-        /// with holidays this month: Berlin on the 5th and 6th, London on the 10th, Paris on the 20th.
+        /// with holidays this month: Berlin on the 5th and 6th, London on the 10th, Paris on the 20th (no
+        /// Chinese title); and an empty list.
         /// </summary>
         public string Render(string attributes, string query = "", int language = 1033)
         {
             string month = DateTime.Today.ToString("yyyy-MM-");
             File.WriteAllText(Path.Combine(Folder, "App_Data", "site.xml"), "<Web Language='" + language + "'><List Title='Holiday Schedule'>"
                 + "<Field Name='Title'/><Field Name='TitleInChinese'/><Field Name='Location'/><Field Name='Holiday_x0020_Date'/>"
-                + "<Item Title='Paris Day' TitleInChinese='巴黎节' Location='Paris' Holiday_x0020_Date='" + month + "20'/>"
+                + "<Item Title='Paris Day' Location='Paris' Holiday_x0020_Date='" + month + "20'/>"
                 + "<Item Title='London Day' TitleInChinese='伦敦节' Location='London' Holiday_x0020_Date='" + month + "10'/>"
                 + "<Item Title='Berlin Day' TitleInChinese='柏林节' Location='Berlin' Holiday_x0020_Date='" + month + "05'/>"
-                + "<Item Title='Berlin Fair' TitleInChinese='柏林展' Location='Berlin' Holiday_x0020_Date='" + month + "06'/></List></Web>");
+                + "<Item Title='Berlin Fair' TitleInChinese='柏林展' Location='Berlin' Holiday_x0020_Date='" + month + "06'/></List>"
+                + "<List Title='Empty Schedule'><Field Name='Location'/><Field Name='Holiday_x0020_Date'/></List></Web>");
             string page = "page" + (++pages) + ".aspx";
             File.WriteAllText(Path.Combine(Folder, page), "<%@ Page Language='C#' %>\n<%@ Register TagPrefix='wp' Namespace='wpCalendar' Assembly='wpCalendar' %>\n"
                 + "<form runat='server'>\n<wp:CalendarWebPart ID='Part' runat='server' " + attributes + " />\n</form>\n");
@@ -93,7 +95,11 @@ namespace wpCalendar.Tests
 
             html = site.Render(List, "Location=Paris");
             Assert.Contains("<option selected=\"selected\" value=\"Paris\">", html);
-            Assert.Contains("document.location= url + '?Location='+dl.value", html);
+            Assert.Contains("document.location= url + '?Location='+encodeURIComponent(dl.value)", html);
+
+            html = site.Render("HolidayScheduleListName='Empty Schedule'");
+            Assert.DoesNotContain("<option", html);
+            Assert.Contains("id=\"Part_calCalendar1\"", html);
         }
 
         [Fact]
@@ -109,6 +115,7 @@ namespace wpCalendar.Tests
         public void OtherLanguagesShowTheChineseTitle()
         {
             Assert.Contains("title=\"伦敦节\"", site.Render(List, "Location=London", 2052));
+            Assert.Contains("background-color:BurlyWood", site.Render(List, "Location=Paris", 2052));
         }
 
         [Fact]
