@@ -92,12 +92,12 @@ namespace wpCalendar
             set { CellSpacing = value; }
         }
 
-        private KnownColor BorderColor = KnownColor.White;
+        private KnownColor TableBorderColor = KnownColor.White;
         [WebBrowsable(true), Personalizable(PersonalizationScope.User), WebDisplayName("Border Color"), WebDescription("Enter a Color value"), Category("Look & Feel"), XmlElement(typeof(KnownColor)), FriendlyName("Border Color")]
         public KnownColor calBorderColor
         {
-            get { return BorderColor; }
-            set { BorderColor = value; }
+            get { return TableBorderColor; }
+            set { TableBorderColor = value; }
         }
 
         /// <summary>
