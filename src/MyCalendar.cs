@@ -147,8 +147,8 @@ namespace wpCalendar
                         // LCID 1033 reads Title; any other web language reads TitleInChinese. With
                         // several matches, the last item's tooltip wins. An empty title leaves no tooltip.
                         if (web.Language.ToString() == "1033") 
-                            cell.ToolTip = Convert.ToString(((SPItem)item)["Title"]); 
-                        else cell.ToolTip = Convert.ToString(((SPItem)item)["TitleInChinese"]);
+                            cell.ToolTip = Convert.ToString(item["Title"]); 
+                        else cell.ToolTip = Convert.ToString(item["TitleInChinese"]);
 
                         cell.BackColor = Color.FromKnownColor(oParent.calHolidayBackColor);
                         cell.ForeColor = Color.FromKnownColor(oParent.calHolidayForeColor);
