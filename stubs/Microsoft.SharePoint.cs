@@ -218,12 +218,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public abstract class SPItem
-    {
-        public abstract object this[string fieldName] { get; }
-    }
-
-    public class SPListItem : SPItem
+    public class SPListItem
     {
         XElement item;
 
@@ -232,7 +227,7 @@ namespace Microsoft.SharePoint
             this.item = item;
         }
 
-        public override object this[string fieldName]
+        public object this[string fieldName]
         {
             get { return (string)item.Attribute(fieldName); }
         }
