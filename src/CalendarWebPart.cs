@@ -375,14 +375,14 @@ namespace wpCalendar
                                             
 
                 SPSite site = SPContext.Current.Site;                
-                SPList list1 = site.RootWeb.Lists[HolidayScheduleListName];
+                SPList holidayList = site.RootWeb.Lists[HolidayScheduleListName];
                 SPQuery query = new SPQuery();
                 // Recurrence is expanded, so recurring holidays add duplicate rows; the distinct
                 // table below removes them.
                 query.ExpandRecurrence = true;
                 query.Query = "<OrderBy><FieldRef Name='Location'/></OrderBy>";
                 query.ViewFields = "<FieldRef Name='Location' />";
-                SPListItemCollection colListItems = list1.GetItems(query);
+                SPListItemCollection colListItems = holidayList.GetItems(query);
                 // GetDataTable returns null when the list holds no items.
                 DataTable dtItems = colListItems.GetDataTable();
 

@@ -101,7 +101,7 @@ namespace wpCalendar
                 SPWeb web = SPControl.GetContextWeb(Context);
 
                 SPSite site = SPContext.Current.Site;
-                SPList list1 = site.RootWeb.Lists[HolidayScheduleListName];
+                SPList holidayList = site.RootWeb.Lists[HolidayScheduleListName];
 
                 // An empty column name falls back to the default and is written back to the
                 // parent, so this runs only once per request.
@@ -110,7 +110,7 @@ namespace wpCalendar
 
                 // A missing column is logged and skipped for this day rather than failing the
                 // whole page; it is logged again for each rendered day.
-                bool isFieldexists = list1.Fields.ContainsField(oParent.HolidayDateFilterSiteColumn);
+                bool isFieldexists = holidayList.Fields.ContainsField(oParent.HolidayDateFilterSiteColumn);
 
                 if (!isFieldexists)
                 {
@@ -141,7 +141,7 @@ namespace wpCalendar
                 // the calendar rendering.
                 try
                 {
-                    colListItems = list1.GetItems(query);
+                    colListItems = holidayList.GetItems(query);
                     foreach (SPListItem item in colListItems)
                     {
                         // LCID 1033 reads Title; any other web language reads TitleInChinese. With
